@@ -20,6 +20,45 @@ public interface IPasswordClipboard
     void CopyPassword(string password);
 }
 
+public sealed class ProcessRunner : IProcessRunner
+{
+    public async Task<int> RunAsync(ProcessStartInfo startInfo, CancellationToken cancellationToken = default)
+    {
+        using var process = Start(startInfo);
+        await process.WaitForExitCompatAsync(cancellationToken);
+        return process.ExitCode;
+    }
+
+    public Process Start(ProcessStartInfo startInfo)
+    {
+        return Process.Start(startInfo)
+            ?? throw new InvalidOperationException($"{startInfo.FileName} could not be started.");
+    }
+}
+
+public static class ProcessExtensions
+{
+    /// <summary>
+    /// .NET Framework has no Process.WaitForExitAsync; this waits for the Exited event instead.
+    /// </summary>
+    public static async Task WaitForExitCompatAsync(this Process process, CancellationToken cancellationToken = default)
+    {
+        var exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        process.EnableRaisingEvents = true;
+        process.Exited += (_, _) => exited.TrySetResult(true);
+        // The process may have exited before the handler was attached.
+        if (process.HasExited)
+        {
+            exited.TrySetResult(true);
+        }
+
+        using (cancellationToken.Register(() => exited.TrySetCanceled(cancellationToken)))
+        {
+            await exited.Task;
+        }
+    }
+}
+
 public sealed class VersionProvider
 {
     private readonly Assembly _assembly;

@@ -26,7 +26,7 @@ public sealed record DirectConnectRequest(
     /// An IPv6 address must be bracketed before the port is added, e.g. ::1 with 3389 gives
     /// "[::1]:3389"; other hosts keep their text, as in "server:3390".
     /// </summary>
-    private static string FormatFullAddress(string host, int port)
+    internal static string FormatFullAddress(string host, int port)
     {
         var trimmedHost = TrimIpv6Brackets(host);
         // The address is rewritten in its parsed form, so an IPv6 host may differ in spelling from
@@ -52,3 +52,26 @@ public sealed record TokenConnectRequest(
     Uri ResolveUri,
     bool Fullscreen,
     bool Multimon) : ConnectRequest(Fullscreen, Multimon);
+
+/// <summary>
+/// One session ready to launch, from a direct link or from the hub's answer to a token.
+/// </summary>
+public sealed record LaunchRequest(
+    string Host,
+    int Port,
+    string? Username,
+    string? Password,
+    string? Label,
+    bool Fullscreen,
+    bool Multimon)
+{
+    /// <summary>
+    /// Only a username together with a password can be stored with cmdkey.
+    /// </summary>
+    public bool SeedsCredentials => Username is not null && Password is not null;
+
+    public string GetFullAddress()
+    {
+        return DirectConnectRequest.FormatFullAddress(Host, Port);
+    }
+}
