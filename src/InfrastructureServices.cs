@@ -59,6 +59,37 @@ public static class ProcessExtensions
     }
 }
 
+/// <summary>
+/// The clipboard needs an STA thread, and the router may call from a pool thread after an await, so
+/// the copy runs on a thread of its own.
+/// </summary>
+public sealed class PasswordClipboard : IPasswordClipboard
+{
+    public void CopyPassword(string password)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                Clipboard.SetText(password);
+            }
+            catch (Exception exception)
+            {
+                failure = exception;
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+
+        if (failure is not null)
+        {
+            throw new InvalidOperationException("The password could not be copied to the clipboard.", failure);
+        }
+    }
+}
+
 public sealed class VersionProvider
 {
     private readonly Assembly _assembly;

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 
 namespace MitaTia;
 
@@ -34,11 +35,14 @@ internal static class Program
 
         try
         {
+            using var httpClient = new HttpClient();
             var processRunner = new ProcessRunner();
             var router = new ConnectionRouter(
+                new TokenResolver(httpClient),
                 new CmdKeyCredentialManager(processRunner),
                 new RdpFileBuilder(),
-                new RdpLauncher(processRunner));
+                new RdpLauncher(processRunner),
+                new PasswordClipboard());
 
             var request = new ProtocolRequestParser().Parse(args[0]);
             router.RouteAsync(request).GetAwaiter().GetResult();
