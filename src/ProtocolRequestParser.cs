@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.Json;
 
 namespace MitaTia;
 
@@ -27,7 +26,7 @@ public sealed class ProtocolRequestParser
         }
 
         var trimmedUri = rawUri.Trim();
-        if (trimmedUri.Length > 2048)
+        if (trimmedUri.Length > ConnectionParameterValidator.MaxUriLength)
         {
             throw new RequestValidationException("The URL is too long.");
         }
@@ -66,7 +65,8 @@ public sealed class ProtocolRequestParser
 
         if (hasToken)
         {
-            var token = ConnectionParameterValidator.GetRequiredString(query, "token", 1024);
+            var token = ConnectionParameterValidator.GetRequiredString(
+                query, "token", ConnectionParameterValidator.MaxTokenLength);
             var hubUri = ConnectionParameterValidator.GetRequiredHttpsUri(query, "hub");
             return new TokenConnectRequest(token, hubUri, fullscreen, multimon);
         }
@@ -77,8 +77,10 @@ public sealed class ProtocolRequestParser
             query.TryGetValue("host", out var rawHost) ? rawHost : null,
             "The host query parameter is required.");
         var port = ConnectionParameterValidator.ParsePort(query);
-        var username = ConnectionParameterValidator.GetOptionalString(query, "username", 256);
-        var label = ConnectionParameterValidator.GetOptionalString(query, "label", 80);
+        var username = ConnectionParameterValidator.GetOptionalString(
+            query, "username", ConnectionParameterValidator.MaxUsernameLength);
+        var label = ConnectionParameterValidator.GetOptionalString(
+            query, "label", ConnectionParameterValidator.MaxLabelLength);
 
         return new DirectConnectRequest(host, port, username, label, fullscreen, multimon);
     }
