@@ -270,10 +270,9 @@ internal static class ConnectionParameterValidator
 
         return labels.All(label =>
         {
-            var labelLength = label.Length;
             // Each label holds 1 to 63 letters, digits or hyphens and cannot start or end with a
             // hyphen.
-            return labelLength is > 0 and <= 63 && DnsLabelPattern.IsMatch(label);
+            return label.Length is > 0 and <= 63 && DnsLabelPattern.IsMatch(label);
         });
     }
 }
